@@ -902,9 +902,7 @@ namespace IMComm.client
                 session.setGroupVer(session.getGroupVer() + 1);
 
                 Hashtable hashtable = new Hashtable();
-                hashtable.Add("value", gid);
-                // This notification carries the group ID under "value", while the same
-                // notification from processAddGroupMember uses "gid".
+                hashtable.Add("gid", gid);
                 onUpdateNofity(ActionMessage.ACTION_NEWGROUP_DOWNLOAD, hashtable);
             }
             else
