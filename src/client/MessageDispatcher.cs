@@ -115,9 +115,10 @@ namespace IMComm.client
                 Log.Error("连接断开", e);
             }
             input.Close();
-            //唤醒所有等待应答的线程，它们得到null
+            //唤醒这个连接上所有等待应答的线程，它们得到null
             lock (waiters)
             {
+                if (input != stream) return;
                 foreach (Waiter waiter in waiters.Values)
                 {
                     waiter.arrived.Set();

@@ -1,0 +1,41 @@
+using System.Net;
+using System.Net.Sockets;
+using IMComm.client;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace IMComm.Tests
+{
+    public class Connection : Pushes
+    {
+        [Fact]
+        public void PushOverLoopbackIsStoredAndAcknowledgedAfterARefusedOne()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            MessageDispatcher.imSession = session;
+            MessageDispatcher.connect("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
+            using (TcpClient client = listener.AcceptTcpClient())
+            {
+                NetworkStream stream = client.GetStream();
+                stream.ReadTimeout = 10000;
+                foreach (bool encrypt in new[] { false, true })
+                {
+                    JObject body = new JObject { ["mi"] = encrypt ? 3 : 2, ["ms"] = new JArray(Msg(306, 200, 0, new { nm = "Bobby" })) };
+                    DataPacketEncoder push = new DataPacketEncoder(MessageType.PUBLISH, false, body, null);
+                    if (encrypt) push.encode(Key, IV, IV);
+                    push.setMessageID("p" + body["mi"]);
+                    byte[] packet = push.getBytes();
+                    stream.Write(packet, 0, packet.Length);
+                }
+                DataPacketDecoder ack = new DataPacketDecoder(DataPacketDecoder.readPacket(stream), Key, IV);
+                Assert.Equal("p3", ack.getMessageID());
+                Assert.Same(MessageType.PUBACK, ack.getMessageType());
+                Assert.Equal("3", (string)ack.getJObject()["mi"]);
+                Assert.Equal(0, (int)ack.getJObject()["ak"]);
+                Assert.Equal("Bobby", Scalar("SELECT REMARK FROM T_USER WHERE UID = 200"));
+            }
+            listener.Stop();
+        }
+    }
+}
