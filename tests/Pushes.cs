@@ -30,7 +30,7 @@ namespace IMComm.Tests
             DispatchPushMessage.OnUpdateNotify += notify;
         }
 
-        public void Dispose()
+        public virtual void Dispose()
         {
             DispatchPushMessage.OnUpdateNotify -= notify;
         }

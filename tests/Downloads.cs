@@ -1,0 +1,79 @@
+using System;
+using System.Collections;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using Xunit;
+
+namespace IMComm.Tests
+{
+    public class Downloads : Files
+    {
+        [Fact]
+        public void MultiChunkFileArrivesWholeAndUpdatesTheFriendMessage()
+        {
+            byte[] content = new byte[250000];
+            new Random(1).NextBytes(content);
+            string name = ServerFile(".bin", content);
+            Push(Msg(16, Me, 5000, new { rui = 200, ac = 0 }));
+            Push(Msg(2, 200, 5000, new { fu = "/files/" + name }));
+            string msgid = (string)Scalar("SELECT MSGID FROM T_FRIENDMSG WHERE TRADECODE = 1");
+
+            object[] downEvent = Download("fu", "/files/" + name, "usertype", "12", "msgid", msgid);
+
+            Assert.Equal(12, downEvent[0]);
+            Assert.Equal(content, File.ReadAllBytes(Path.Combine(IMSys.FileHandler.HeaderImagePath, name + ".bin")));
+            Assert.Equal(name + ".bin", Scalar("SELECT CONTENT FROM T_FRIENDMSG WHERE MSGID = @p0", msgid));
+            Assert.Equal(2L, Scalar("SELECT MSGTYPE FROM T_FRIENDMSG WHERE MSGID = @p0", msgid));
+            Assert.Equal(1L, Scalar("SELECT ISDOWN FROM T_FRIENDMSG WHERE MSGID = @p0", msgid));
+        }
+
+        [Fact]
+        public void EachUsertypeUpdatesItsRowAndRaisesItsEvent()
+        {
+            CreateGroup(9000, Me, 200);
+            Push(Msg(14, 300, 0, new { nm = "carol", acc = "carol", vfd = "hi" }));
+            Push(Msg(52, 200, 9000, new { tx = "pic" }));
+            string msgid = (string)Scalar("SELECT MSGID FROM T_GMGID WHERE TRADECODE = 52");
+
+            foreach (var (usertype, acc, sql) in new[] { ("7", "carol", "SELECT AVATARD FROM T_USER WHERE UID = 300"),
+                ("8", "9000", "SELECT AVATARD FROM T_GROUPS WHERE GID = 9000"), ("9", "200", "SELECT AVATARD FROM T_USER WHERE UID = 200") })
+            {
+                string name = ServerFile(".jpg", new byte[] { 1, 2, 3 });
+                object[] downEvent = Download("fu", "/files/" + name, "usertype", usertype, "acc", acc);
+                Assert.Equal(int.Parse(usertype), downEvent[0]);
+                Assert.True(((Hashtable)downEvent[1]).ContainsKey("user"));
+                Assert.Equal(name + ".jpg", Scalar(sql));
+            }
+
+            string friendsPic = ServerFile(".jpg", new byte[] { 4 });
+            object[] picEvent = Download("fu", "/files/" + friendsPic, "usertype", "11");
+            Assert.Equal(11, picEvent[0]);
+            Assert.Equal(friendsPic + ".jpg", ((Hashtable)picEvent[1])["varpath"]);
+
+            string onlyPath = ServerFile(".jpg", new byte[] { 5 });
+            object[] pathEvent = Download("fu", "/files/" + onlyPath, "usertype", "13", "msgid", msgid, "filetype", "14");
+            Assert.Equal(onlyPath + ".jpg", ((Hashtable)pathEvent[1])["filepath"]);
+            Assert.Equal(1L, Scalar("SELECT MSGTYPE FROM T_GMGID WHERE MSGID = @p0", msgid));
+
+            string groupPic = ServerFile(".jpg", new byte[] { 6 });
+            object[] groupEvent = Download("fu", "/files/" + groupPic, "usertype", "13", "msgid", msgid);
+            Assert.Equal(13, groupEvent[0]);
+            Assert.Equal(groupPic + ".jpg", Scalar("SELECT CONTENT FROM T_GMGID WHERE MSGID = @p0", msgid));
+            Assert.Equal(1L, Scalar("SELECT ISDOWN FROM T_GMGID WHERE MSGID = @p0", msgid));
+        }
+
+        [Fact]
+        public void CachedImageIsAnsweredWithoutTheServer()
+        {
+            string name = Guid.NewGuid().ToString("N") + ".png";
+            using (Bitmap image = new Bitmap(2, 2))
+            {
+                image.Save(Path.Combine(IMSys.FileHandler.HeaderImagePath, name), ImageFormat.Png);
+            }
+            object[] picEvent = Download("fu", "/files/" + name, "usertype", "11");
+            Assert.Equal(name, ((Hashtable)picEvent[1])["varpath"]);
+            Assert.False(File.Exists(Path.Combine(ServerFiles, name)));
+        }
+    }
+}
