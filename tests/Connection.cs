@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using IMComm.client;
@@ -35,6 +36,23 @@ namespace IMComm.Tests
                 Assert.Equal(0, (int)ack.getJObject()["ak"]);
                 Assert.Equal("Bobby", Scalar("SELECT REMARK FROM T_USER WHERE UID = 200"));
             }
+            listener.Stop();
+        }
+
+        [Fact]
+        public void AWaitingRequestGetsNullWhenTheConnectionIsGone()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            MessageDispatcher.imSession = session;
+            MessageDispatcher.connect("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
+            TcpClient client = listener.AcceptTcpClient();
+            Stopwatch watch = Stopwatch.StartNew();
+            new System.Threading.Timer(_ => client.Close(), null, 500, -1);
+            DataPacketEncoder request = new DataPacketEncoder(MessageType.FILEOPERREQ, false, new JObject { ["cd"] = 1911 }, null);
+            request.setMessageID("r1");
+            Assert.Null(MessageDispatcher.transMessage(request));
+            Assert.True(watch.ElapsedMilliseconds < 10000);
             listener.Stop();
         }
     }

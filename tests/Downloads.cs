@@ -3,6 +3,7 @@ using System.Collections;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace IMComm.Tests
@@ -16,8 +17,9 @@ namespace IMComm.Tests
             new Random(1).NextBytes(content);
             string name = ServerFile(".bin", content);
             Push(Msg(16, Me, 5000, new { rui = 200, ac = 0 }));
-            Push(Msg(2, 200, 5000, new { fu = "/files/" + name }));
-            string msgid = (string)Scalar("SELECT MSGID FROM T_FRIENDMSG WHERE TRADECODE = 1");
+            JObject chat = Msg(2, 200, 5000, new { fu = "/files/" + name });
+            Push(chat);
+            string msgid = (string)chat["oi"];
 
             object[] downEvent = Download("fu", "/files/" + name, "usertype", "12", "msgid", msgid);
 
@@ -33,8 +35,9 @@ namespace IMComm.Tests
         {
             CreateGroup(9000, Me, 200);
             Push(Msg(14, 300, 0, new { nm = "carol", acc = "carol", vfd = "hi" }));
-            Push(Msg(52, 200, 9000, new { tx = "pic" }));
-            string msgid = (string)Scalar("SELECT MSGID FROM T_GMGID WHERE TRADECODE = 52");
+            JObject chat = Msg(52, 200, 9000, new { tx = "pic" });
+            Push(chat);
+            string msgid = (string)chat["oi"];
 
             foreach (var (usertype, acc, sql) in new[] { ("7", "carol", "SELECT AVATARD FROM T_USER WHERE UID = 300"),
                 ("8", "9000", "SELECT AVATARD FROM T_GROUPS WHERE GID = 9000"), ("9", "200", "SELECT AVATARD FROM T_USER WHERE UID = 200") })
