@@ -9,14 +9,27 @@ namespace IMComm.Tests
 {
     public class Connection : Pushes
     {
-        [Fact]
-        public void PushOverLoopbackIsStoredAndAcknowledgedAfterARefusedOne()
+        private readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+
+        //MessageDispatcher connected to this test's own listener
+        private TcpClient Accept()
         {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             MessageDispatcher.imSession = session;
             MessageDispatcher.connect("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
-            using (TcpClient client = listener.AcceptTcpClient())
+            return listener.AcceptTcpClient();
+        }
+
+        public override void Dispose()
+        {
+            listener.Stop();
+            base.Dispose();
+        }
+
+        [Fact]
+        public void PushOverLoopbackIsStoredAndAcknowledgedAfterARefusedOne()
+        {
+            using (TcpClient client = Accept())
             {
                 NetworkStream stream = client.GetStream();
                 stream.ReadTimeout = 10000;
@@ -36,24 +49,18 @@ namespace IMComm.Tests
                 Assert.Equal(0, (int)ack.getJObject()["ak"]);
                 Assert.Equal("Bobby", Scalar("SELECT REMARK FROM T_USER WHERE UID = 200"));
             }
-            listener.Stop();
         }
 
         [Fact]
         public void AWaitingRequestGetsNullWhenTheConnectionIsGone()
         {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            MessageDispatcher.imSession = session;
-            MessageDispatcher.connect("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
-            TcpClient client = listener.AcceptTcpClient();
+            TcpClient client = Accept();
             Stopwatch watch = Stopwatch.StartNew();
             new System.Threading.Timer(_ => client.Close(), null, 500, -1);
             DataPacketEncoder request = new DataPacketEncoder(MessageType.FILEOPERREQ, false, new JObject { ["cd"] = 1911 }, null);
             request.setMessageID("r1");
             Assert.Null(MessageDispatcher.transMessage(request));
             Assert.True(watch.ElapsedMilliseconds < 10000);
-            listener.Stop();
         }
     }
 }
