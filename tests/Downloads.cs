@@ -3,6 +3,11 @@ using System.Collections;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using IMComm.client;
+using IMComm.remotecall;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -77,6 +82,58 @@ namespace IMComm.Tests
             object[] picEvent = Download("fu", "/files/" + name, "usertype", "11");
             Assert.Equal(name, ((Hashtable)picEvent[1])["varpath"]);
             Assert.False(File.Exists(Path.Combine(ServerFiles, name)));
+        }
+
+        [Fact]
+        public void AMissingFileFreesItsSlotsAndDownloadsOnceThere()
+        {
+            string name = Guid.NewGuid().ToString("N");
+            Hashtable table = new Hashtable { ["fu"] = "/files/" + name, ["usertype"] = "11" };
+            DownFileTask.downfileQueue.Enqueue(table);
+            DownFileTask.downfileQueue.Enqueue(table.Clone());
+            DownFileTask.downfileEvent.Set();
+            Thread.Sleep(1000);
+            Assert.Equal(0, DownFileTask.downcount);
+
+            File.WriteAllBytes(Path.Combine(ServerFiles, name + ".jpg"), new byte[] { 1 });
+            DownFileTask.downfileEvent.Set();
+            Assert.Equal(name + ".jpg", ((Hashtable)NextEvent()[1])["varpath"]);
+        }
+
+        [Fact]
+        public void OverloadAndChunkErrorsFailTheDownloadAndCloseTheFile()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            MessageDispatcher.connect("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
+            using (TcpClient server = listener.AcceptTcpClient())
+            {
+                NetworkStream stream = server.GetStream();
+                stream.ReadTimeout = 10000;
+                string name = Guid.NewGuid().ToString("N") + ".bin";
+                foreach (JObject[] replies in new[] { new[] { new JObject { ["ak"] = 6100 } }, new[] {
+                    new JObject { ["ak"] = 0, ["ct"] = new JObject { ["ft"] = "bin", ["fs"] = 10, ["m5"] = "" } },
+                    new JObject { ["ak"] = 3, ["ct"] = new JObject { ["ss"] = 0 } } } })
+                {
+                    DownFileTask.downfileQueue.Enqueue(new Hashtable { ["fu"] = "/files/" + (replies.Length == 1 ? "busy" : name), ["usertype"] = "11" });
+                    DownFileTask.downfileEvent.Set();
+                    foreach (JObject reply in replies) Reply(stream, reply);
+                }
+                Assert.True(SpinWait.SpinUntil(() => DownFileTask.downcount == 0, 5000));
+                File.Open(Path.Combine(IMSys.FileHandler.HeaderImagePath, name), FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
+                Assert.Empty(events);
+            }
+            listener.Stop();
+        }
+
+        private static void Reply(NetworkStream stream, JObject reply)
+        {
+            DataPacketDecoder request = new DataPacketDecoder(DataPacketDecoder.readPacket(stream), Key, IV);
+            DataPacketEncoder encoder = new DataPacketEncoder(MessageType.FILEOPERRESP, true, reply, null);
+            encoder.encode(Key, IV, IV);
+            encoder.setMessageID(request.getMessageID());
+            byte[] packet = encoder.getBytes();
+            stream.Write(packet, 0, packet.Length);
         }
     }
 }

@@ -126,16 +126,16 @@ namespace IMComm.Tests
             Assert.Equal(ActionMessage.ACTION_GROUPNUMBER_CHANGED, notified[1]);
             Assert.Null(Scalar("SELECT NICK FROM T_GROUPMEMBER WHERE GID = 9000 AND UID = 200"));
 
-            Push(Msg(64, 300, 9000, new { }));
-            Assert.Equal(new[] { ActionMessage.ACTION_GROUPNUMBER_CHANGED }, notified);
+            Push(Msg(64, 300, 9000, new { ls = new[] { new { uid = 300 } } }));
+            Assert.Equal(new[] { ActionMessage.ACTION_GROUPCHAT_MESSAGE, ActionMessage.ACTION_GROUPNUMBER_CHANGED }, notified);
             Assert.Null(Scalar("SELECT NICK FROM T_GROUPMEMBER WHERE GID = 9000 AND UID = 300"));
 
             Push(Msg(62, 400, 9000, new { ls = new[] { new { uid = Me } } }));
             Assert.Equal(new[] { ActionMessage.ACTION_GROUPCHAT_MESSAGE, ActionMessage.ACTION_GROUPNUMBER_KICKOUT, ActionMessage.ACTION_GROUPLIST_CHANGED }, notified);
             Assert.Equal(1L, Scalar("SELECT STATUS FROM T_GROUPS WHERE GID = 9000"));
 
-            Push(Msg(64, Me, 9000, new { }));
-            Assert.Equal(new[] { ActionMessage.ACTION_EXITGROUP, ActionMessage.ACTION_GROUPLIST_CHANGED }, notified);
+            Push(Msg(64, Me, 9000, new { ls = new[] { new { uid = Me } } }));
+            Assert.Equal(new[] { ActionMessage.ACTION_GROUPCHAT_MESSAGE, ActionMessage.ACTION_EXITGROUP, ActionMessage.ACTION_GROUPLIST_CHANGED }, notified);
             Assert.Null(Scalar("SELECT GID FROM T_GROUPS WHERE GID = 9000"));
             Assert.Null(Scalar("SELECT SESSIONID FROM T_SESSION WHERE SESSIONID = 9000"));
         }

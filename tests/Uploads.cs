@@ -50,8 +50,10 @@ namespace IMComm.Tests
             Assert.Contains("none.jpg", (string)failed[0]);
             Assert.Equal("", failed[1]);
 
-            Upload(LocalFile(".png", 10), false);
+            string path = LocalFile(".png", 10);
+            Upload(path, false);
             Assert.Equal("", NextEvent()[0]);
+            File.Open(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
         }
     }
 }

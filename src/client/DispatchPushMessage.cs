@@ -797,14 +797,16 @@ namespace IMComm.client
             JObject msg = JObject.Parse(jm["ms"].ToString());
             if (msg == null) return false;
             long exitUid = Int64.Parse(jm["pi"].ToString());
-            // The leaving user is taken from the sender "pi", not from the content, so the content
-            // object is only checked for parseability.
+            // The leaving user is taken from the sender "pi"; the content's "ls" is read by
+            // processChatMessage below, which deletes the members listed there.
             long uid = exitUid;
             long gid = Int64.Parse(jm["si"].ToString());
             if (gid == 0)
             {
                 return false;
             }
+            processChatMessage(session, jm, tradeCode, SessionStat.SESSIONOFGROUP);
+
             bool isExitSelf = uid == session.getUserID();
             if (isExitSelf)
             {

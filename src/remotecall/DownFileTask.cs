@@ -182,6 +182,11 @@ namespace IMComm.remotecall
         /// </summary>
         private static void downrun(object hashtable)
         {
+            // Until Downfiletask takes them over, this worker holds its slot, its name in
+            // filenameLst once added there, and the file being written; the catch releases them.
+            bool handedOver = false;
+            string heldname = null;
+            FileStream issfileout = null;
             try
             {
                 Hashtable tmpHashtable = (Hashtable)hashtable;
@@ -192,17 +197,22 @@ namespace IMComm.remotecall
                 FileNameFilter filterObj = new FileNameFilter();
                 //文件去重
                 filterObj.uidfilename = uidfilename;
-                // Dedup by file name across worker threads. A second request for a name already in
-                // flight returns right away, so its entry never reaches Downfiletask and never
-                // raises its own event.
-                string tmpfilename = filenameLst.Find(filterObj.Matches);
-                if (string.IsNullOrEmpty(tmpfilename))
+                // Dedup by file name across worker threads, under downObj. A second request for a
+                // name already in flight frees its slot and returns right away, so its entry never
+                // reaches Downfiletask and never raises its own event.
+                lock (DownFileTask.downObj)
                 {
-                    filenameLst.Add(uidfilename);
-                }
-                else
-                {
-                    return;
+                    string tmpfilename = filenameLst.Find(filterObj.Matches);
+                    if (string.IsNullOrEmpty(tmpfilename))
+                    {
+                        filenameLst.Add(uidfilename);
+                        heldname = uidfilename;
+                    }
+                    else
+                    {
+                        DownFileTask.downcount--;
+                        return;
+                    }
                 }
 
                 // A name without an extension is matched by prefix, because a finished download
@@ -222,9 +232,10 @@ namespace IMComm.remotecall
                             CommFileHelper.CloseHandle(vfr);
                             // The file is decoded only to check it is a readable image. A file
                             // that fails to decode is deleted and fetched again.
-                            Image.FromFile(owernhead[0]);
+                            Image.FromFile(owernhead[0]).Dispose();
                             // A cached hit reports success under the stored name, extension
                             // included, and skips the network entirely.
+                            handedOver = true;
                             Downfiletask(Path.GetFileName(owernhead[0]), (Hashtable)tmpHashtable);
                             return;
                         }
@@ -242,7 +253,8 @@ namespace IMComm.remotecall
                     {
                         try
                         {
-                            Image.FromFile(owernhead[0]);
+                            Image.FromFile(owernhead[0]).Dispose();
+                            handedOver = true;
                             Downfiletask(Path.GetFileName(owernhead[0]), (Hashtable)tmpHashtable);
                             return;
                         }
@@ -276,7 +288,7 @@ namespace IMComm.remotecall
                 DataPacketDecoder fileoperjson = MessageDispatcher.transMessage(fileoperdata);
                 // A missing reply or a wrong message type counts as a lost connection. An
                 // unencrypted reply is rejected. Either case throws into the outer catch, which
-                // logs the error and releases no slot.
+                // logs the error and releases the slot and the name.
                 if ((fileoperjson == null) || (fileoperjson.getMessageType() != MessageType.FILEOPERRESP))
                 {
                     throw new System.IO.IOException("服务器连接哪去了！");
@@ -287,9 +299,9 @@ namespace IMComm.remotecall
                 }
                 JObject fileoperdecoder = fileoperjson.getJObject();
                 int fileoperak = Convert.ToInt32(fileoperdecoder["ak"].ToString());
-                // An ak of 0 lets the download go ahead. 6100 means the server is overloaded: it
-                // reports completion with an empty name and still carries on below. Any other ak
-                // re-queues the request and still carries on to the ct check.
+                // An ak of 0 lets the download go ahead. 6100 means the server is overloaded: the
+                // download fails. Any other ak re-queues the request and still carries on to the
+                // ct check.
                 switch (fileoperak)
                 {
                     case 0:
@@ -298,9 +310,7 @@ namespace IMComm.remotecall
                         }
                     case 6100:
                         {//超载，请等待
-                            //文件下载继续执行
-                            Downfiletask("", (Hashtable)tmpHashtable);
-                            break;
+                            throw new System.IO.IOException("服务器超载！");
                         }
                     default:
                         {//下载任务
@@ -311,11 +321,11 @@ namespace IMComm.remotecall
 
 
                 // With no "ct" in the reply there is no metadata to download from. The request is
-                // logged and dropped here.
+                // logged and fails here.
                 if (fileoperdecoder["ct"] == null)
                 {
                     Log.Debug("jobject :" + fileoperdecoder.ToString() + " 下载文件地址" + fileuri);
-                    return;
+                    throw new System.IO.IOException("没有文件信息！");
                 }
                 JObject fileoperct1 = JObject.Parse(fileoperdecoder["ct"].ToString());
 
@@ -346,6 +356,7 @@ namespace IMComm.remotecall
                 // It is reported as done without checking it.
                 if (File.Exists(Path.Combine(FileHandler.HeaderImagePath, uidfilename)))
                 {
+                    handedOver = true;
                     Downfiletask(uidfilename, (Hashtable)tmpHashtable);//要做文件MD5
                     return;
                 }
@@ -358,7 +369,7 @@ namespace IMComm.remotecall
                 }
                 // CreateNew throws if the file appeared in the meantime. That exception goes to
                 // the outer catch like any other failure.
-                FileStream issfileout = new FileStream(Path.Combine(IMSys.FileHandler.HeaderImagePath, uidfilename), FileMode.CreateNew);
+                issfileout = new FileStream(Path.Combine(IMSys.FileHandler.HeaderImagePath, uidfilename), FileMode.CreateNew);
                 /*文件的下载任务*/
                 //获取包的大小
                 int filedowS = 0;
@@ -393,17 +404,17 @@ namespace IMComm.remotecall
                     }
                     JObject fileoperdecoderoper = fileopertmpjson.getJObject();
 
-                    // The next request size is prepared before this reply is checked. When the
-                    // next chunk would pass the end, it asks for only the remaining bytes:
-                    // filesizet minus the bytes received so far.
+                    // The next request size is prepared before this reply is checked, for the chunk
+                    // after this one. When that chunk would pass the end, it asks for only the
+                    // remaining bytes: filesizet minus the bytes received with this reply.
                     fileopertmpct.Remove("ss");
 
                     // Example, with FileHandler.filesize at 102400 and a 250000-byte file: after
                     // one chunk, 2×102400 ≤ 250000, so the next ss is 102400. After two chunks,
                     // 3×102400 > 250000, so ss becomes 250000 − 204800 = 45200.
-                    if (IMSys.FileHandler.filesize * (filedowS + 1) > filesizet)//回馈包小于请求包
+                    if (IMSys.FileHandler.filesize * (filedowS + 2) > filesizet)//回馈包小于请求包
                     {
-                        fileopertmpct.Add("ss", filesizet - tmp);
+                        fileopertmpct.Add("ss", filesizet - IMSys.FileHandler.filesize * (filedowS + 1));
                     }
                     else//回馈包大于请求包
                     {
@@ -414,8 +425,7 @@ namespace IMComm.remotecall
                     Log.Debug("文件下载" + fileopertmpct.ToString());
                     int fileoperdecoderak = Convert.ToInt32(fileoperdecoderoper["ak"].ToString());
                     JObject fileoperdecoderoperct = JObject.Parse(fileoperdecoderoper["ct"].ToString());
-                    // Only an ak of 0 writes data and moves forward. Any other ak sends the same
-                    // request again, and the loop has no retry limit.
+                    // Only an ak of 0 writes data and moves forward. Any other ak fails the download.
                     if (fileoperdecoderak == 0)//获取到流的status
                     {
                         var deldata = fileopertmpjson.getAttachment();
@@ -437,19 +447,36 @@ namespace IMComm.remotecall
                             break;
                         }
                     }
+                    else
+                    {
+                        throw new System.IO.IOException("文件下载失败：" + fileoperdecoderak);
+                    }
                 }
 
 
-                // The stream is closed only on success. An exception above leaves the handle open
-                // and a partial file on disk.
+                // On success the stream is closed here; an exception above leaves a partial file
+                // on disk, closed by the catch.
                 issfileout.Flush();
                 issfileout.Close();
 
+                handedOver = true;
                 Downfiletask(uidfilename, (Hashtable)tmpHashtable);
             }
             catch (Exception ex)
             {
                 Log.Error("下载头像失败", ex);
+                if (issfileout != null)
+                {
+                    issfileout.Close();
+                }
+                if (!handedOver)
+                {
+                    lock (DownFileTask.downObj)
+                    {
+                        DownFileTask.downcount--;
+                        filenameLst.Remove(heldname);
+                    }
+                }
             }
         }
         /// <summary>
@@ -472,7 +499,10 @@ namespace IMComm.remotecall
                 string fileuri = ht["fu"].ToString();
                 string[] tmps = fileuri.Split('/');
                 string uidfilename1 = tmps[tmps.Length - 1];
-                filenameLst.Remove(uidfilename1);
+                lock (DownFileTask.downObj)
+                {
+                    filenameLst.Remove(uidfilename1);
+                }
             }
             catch (Exception)
             {
@@ -769,6 +799,7 @@ namespace IMComm.remotecall
                 // cast to int, so files of 2 GB or more cannot be handled.
                 byte[] data = new byte[filesize];
                 pro_filestatus.Read(data, 0, (int)filesize);
+                pro_filestatus.Close();
                 fileopera.Add("fn", Path.GetFileNameWithoutExtension(filepatref));
 
                 // An empty string in "filetype" leaves out the "av" flag. A null "filetype"
@@ -796,12 +827,12 @@ namespace IMComm.remotecall
                 }
                 JObject fileoperdecoder = fileoperjson.getJObject();
                 int fileoperak = Convert.ToInt32(fileoperdecoder["ak"].ToString());
-                // A non-zero ak re-queues the upload, but this attempt still goes on and uses the
-                // returned "ct".
+                // A non-zero ak re-queues the upload and ends this attempt.
                 if (fileoperak != 0)
                 {
                     //加入队列
                     uploadfile.Enqueue(hashtable);
+                    return;
                 }
                 JObject fileoperdecoderct = JObject.Parse(fileoperdecoder["ct"].ToString());
                 string fileuri = fileoperdecoderct["fu"].ToString();
@@ -885,7 +916,7 @@ namespace IMComm.remotecall
             finally
             {
                 // The upload slot is always released here, whether the upload succeeded or failed.
-                // This differs from downloads, which release their slot through Downfiletask.
+                // Downloads release theirs through Downfiletask, or downrun's catch on failure.
                 lock (DownFileTask.uploadLock)
                 {
                     DownFileTask.uploadfilecount--;
