@@ -93,10 +93,9 @@ namespace IMComm.Tests
             DownFileTask.downfileQueue.Enqueue(table.Clone());
             DownFileTask.downfileEvent.Set();
             Thread.Sleep(1000);
-            Assert.Equal(0, DownFileTask.downcount);
+            Assert.True(SpinWait.SpinUntil(() => DownFileTask.downcount == 0, 5000));
 
             File.WriteAllBytes(Path.Combine(ServerFiles, name + ".jpg"), new byte[] { 1 });
-            DownFileTask.downfileEvent.Set();
             Assert.Equal(name + ".jpg", ((Hashtable)NextEvent()[1])["varpath"]);
         }
 

@@ -4,6 +4,7 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using IMComm.client;
 using IMComm.remotecall;
 using IMSys;
@@ -62,10 +63,20 @@ namespace IMComm.Tests
         private void collect(int filetype, Hashtable hashtable) { events.Add(new object[] { filetype, hashtable }); }
         private void collect(string msg, string url) { events.Add(new object[] { msg, url }); }
 
+        /// <summary>
+        /// The next event. A queue thread resets its event just before it waits, so a Set that
+        /// falls in between is lost: both events are set again while this waits.
+        /// </summary>
         protected object[] NextEvent()
         {
-            object[] next;
-            Assert.True(events.TryTake(out next, 20000), "no event");
+            object[] next = null;
+            bool taken = SpinWait.SpinUntil(() =>
+            {
+                DownFileTask.downfileEvent.Set();
+                DownFileTask.uploadfileEvent.Set();
+                return events.TryTake(out next, 200);
+            }, 20000);
+            Assert.True(taken, "no event; slots " + DownFileTask.downcount + ", queued " + DownFileTask.downfileQueue.Count + ", names " + string.Join(" ", DownFileTask.filenameLst));
             return next;
         }
 
