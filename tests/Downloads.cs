@@ -96,7 +96,7 @@ namespace IMComm.Tests
             Assert.True(SpinWait.SpinUntil(() => DownFileTask.downcount == 0, 5000));
 
             File.WriteAllBytes(Path.Combine(ServerFiles, name + ".jpg"), new byte[] { 1 });
-            Assert.Equal(name + ".jpg", ((Hashtable)NextEvent()[1])["varpath"]);
+            Assert.Equal(name + ".jpg", ((Hashtable)Download("fu", "/files/" + name, "usertype", "11")[1])["varpath"]);
         }
 
         [Fact]
