@@ -19,7 +19,7 @@ namespace IMComm.client
         public static event updateNotify OnUpdateNotify;
 
         //更新通知，如好友列表更新，聊天信息更新等
-        private static void onUpdateNofity(string msgType, Hashtable hashtable)
+        private static void onUpdateNotify(string msgType, Hashtable hashtable)
         {
             // Copying the event to a local before the null check would avoid a race if a handler
             // is removed on another thread between the check and the call.
@@ -253,7 +253,6 @@ namespace IMComm.client
             {
                 return false;
             }
-            JObject contentBody = (JObject)contentObj;
             smsg.setContent(jm["ms"].ToString());  //消息体
             smsg.setStype(stype); //会话对象类型
             smsg.setUnreadCN(1);  //未读消息数量
@@ -274,7 +273,7 @@ namespace IMComm.client
                 Hashtable hashtable = new Hashtable();
                 hashtable.Add("ms", smsg);
                 hashtable.Add("st", SessionStat.SESSIONOFFRIEND);
-                onUpdateNofity(ActionMessage.ACTION_FRIENDCHAT_MESSAGE, hashtable);
+                onUpdateNotify(ActionMessage.ACTION_FRIENDCHAT_MESSAGE, hashtable);
             }
             else if (stype == SessionStat.SESSIONOFGROUP)      //群组聊天
             {
@@ -321,7 +320,7 @@ namespace IMComm.client
                 Hashtable hashtable = new Hashtable();
                 hashtable.Add("ms", smsg);
                 hashtable.Add("st", SessionStat.SESSIONOFGROUP);
-                onUpdateNofity(ActionMessage.ACTION_GROUPCHAT_MESSAGE, hashtable);
+                onUpdateNotify(ActionMessage.ACTION_GROUPCHAT_MESSAGE, hashtable);
             }
 
             return true;
@@ -355,24 +354,24 @@ namespace IMComm.client
             {
                 return false;
             }
-            JObject contenObj = (JObject)jsobj;
+            JObject contentObj = (JObject)jsobj;
             User user = new User();
             user.setUserID(cv.getFromUserID());
-            user.setNick(contenObj["nm"].ToString()); //用户名称
+            user.setNick(contentObj["nm"].ToString()); //用户名称
             if (user.getNick() == null)
             {
                 return false;
             }
-            user.setAccount(contenObj["acc"].ToString()); //用户账户
+            user.setAccount(contentObj["acc"].ToString()); //用户账户
             if (user.getAccount() == null)
             {
                 return false;
             }
-            if (contenObj["au"] != null)
+            if (contentObj["au"] != null)
             {
-                user.setAvatar(contenObj["au"].ToString()); //用户头像
+                user.setAvatar(contentObj["au"].ToString()); //用户头像
             }
-            cv.setVerifyData(contenObj["vfd"].ToString()); //请求消息
+            cv.setVerifyData(contentObj["vfd"].ToString()); //请求消息
             if (cv.getVerifyData() == null)
             {
                 // A single space replaces a null verify text. Since ToString on a present token
@@ -391,7 +390,7 @@ namespace IMComm.client
             Hashtable hashtable = new Hashtable();
             hashtable.Add("user_name", user.getNick());
             hashtable.Add("user_id", user.getUserID());
-            onUpdateNofity(ActionMessage.ACTION_CONTACTER_VERIFY, hashtable);
+            onUpdateNotify(ActionMessage.ACTION_CONTACTER_VERIFY, hashtable);
             
             return true;
         }
@@ -484,16 +483,16 @@ namespace IMComm.client
             if (smsg.getFromUserID() != session.getUserID()) //如果是被批准方收到的响应
             {
                 Hashtable hashtable = new Hashtable();
-                onUpdateNofity(ActionMessage.ACTION_ADD_CONTACTER_OK, hashtable);
+                onUpdateNotify(ActionMessage.ACTION_ADD_CONTACTER_OK, hashtable);
 
-                onUpdateNofity(ActionMessage.ACTION_ADD_CONTACTER_BRO, hashtable);
+                onUpdateNotify(ActionMessage.ACTION_ADD_CONTACTER_BRO, hashtable);
             } else
             {
                 //将该条请求信息标记为已经同意
                 LocalData.updateContacterVerifyStatus(rui, 0);
 
                 Hashtable hashtable = new Hashtable();
-                onUpdateNofity(ActionMessage.ACTION_ADD_CONTACTER_OK, hashtable);
+                onUpdateNotify(ActionMessage.ACTION_ADD_CONTACTER_OK, hashtable);
             }
 
             return true;
@@ -574,7 +573,7 @@ namespace IMComm.client
             // belonging to an unknown group.
             processChatMessage(session, jm, tradeCode, SessionStat.SESSIONOFGROUP);
             session.setGroupVer(session.getGroupVer() + 1);
-            onUpdateNofity(ActionMessage.ACTION_GROUPLIST_CHANGED, new Hashtable());
+            onUpdateNotify(ActionMessage.ACTION_GROUPLIST_CHANGED, new Hashtable());
             return true;
         }
 
@@ -601,7 +600,7 @@ namespace IMComm.client
             Hashtable hashtable = new Hashtable();
             hashtable.Add("gid", gid);
             hashtable.Add("gnm", gname);
-            onUpdateNofity(ActionMessage.ACTION_GROUPNAME_CHANGED, hashtable);
+            onUpdateNotify(ActionMessage.ACTION_GROUPNAME_CHANGED, hashtable);
             return true;
         }
 
@@ -628,7 +627,7 @@ namespace IMComm.client
             Hashtable hashtable = new Hashtable();
             hashtable.Add("gid", gid);
             hashtable.Add("gav", avatar);
-            onUpdateNofity(ActionMessage.ACTION_GROUPAVATAR_CHANGED, hashtable);
+            onUpdateNotify(ActionMessage.ACTION_GROUPAVATAR_CHANGED, hashtable);
             return true;
         }
 
@@ -711,13 +710,13 @@ namespace IMComm.client
 
                 Hashtable hashtable = new Hashtable();
                 hashtable.Add("gid", gid);
-                onUpdateNofity(ActionMessage.ACTION_NEWGROUP_DOWNLOAD, hashtable);
+                onUpdateNotify(ActionMessage.ACTION_NEWGROUP_DOWNLOAD, hashtable);
             }
             else
             {
                 Hashtable hashtable = new Hashtable();
                 hashtable.Add("gid", gid);
-                onUpdateNofity(ActionMessage.ACTION_GROUPNUMBER_CHANGED, hashtable);
+                onUpdateNotify(ActionMessage.ACTION_GROUPNUMBER_CHANGED, hashtable);
             }
             
             return true;
@@ -772,8 +771,8 @@ namespace IMComm.client
                 
                 Hashtable hashtable = new Hashtable();
                 hashtable.Add("gid", gid);
-                onUpdateNofity(ActionMessage.ACTION_GROUPNUMBER_KICKOUT, hashtable);
-                onUpdateNofity(ActionMessage.ACTION_GROUPLIST_CHANGED, new Hashtable());
+                onUpdateNotify(ActionMessage.ACTION_GROUPNUMBER_KICKOUT, hashtable);
+                onUpdateNotify(ActionMessage.ACTION_GROUPLIST_CHANGED, new Hashtable());
             }
             else
             {
@@ -786,7 +785,7 @@ namespace IMComm.client
                 }
                 Hashtable hashtable = new Hashtable();
                 hashtable.Add("gid", gid);
-                onUpdateNofity(ActionMessage.ACTION_GROUPNUMBER_CHANGED, hashtable);
+                onUpdateNotify(ActionMessage.ACTION_GROUPNUMBER_CHANGED, hashtable);
             }
 
             return true;
@@ -796,10 +795,9 @@ namespace IMComm.client
         {
             JObject msg = JObject.Parse(jm["ms"].ToString());
             if (msg == null) return false;
-            long exitUid = Int64.Parse(jm["pi"].ToString());
             // The leaving user is taken from the sender "pi"; the content's "ls" is read by
             // processChatMessage below, which deletes the members listed there.
-            long uid = exitUid;
+            long uid = Int64.Parse(jm["pi"].ToString());
             long gid = Int64.Parse(jm["si"].ToString());
             if (gid == 0)
             {
@@ -817,10 +815,10 @@ namespace IMComm.client
 
                 Hashtable hashtable = new Hashtable();
                 hashtable.Add("gid", gid);
-                onUpdateNofity(ActionMessage.ACTION_EXITGROUP, hashtable);
+                onUpdateNotify(ActionMessage.ACTION_EXITGROUP, hashtable);
 
                 LocalData.deleteSession(gid, SessionStat.SESSIONOFGROUP);
-                onUpdateNofity(ActionMessage.ACTION_GROUPLIST_CHANGED, new Hashtable());
+                onUpdateNotify(ActionMessage.ACTION_GROUPLIST_CHANGED, new Hashtable());
             }
             else
             {
@@ -833,7 +831,7 @@ namespace IMComm.client
                 }
                 Hashtable hashtable = new Hashtable();
                 hashtable.Add("gid", gid);
-                onUpdateNofity(ActionMessage.ACTION_GROUPNUMBER_CHANGED, hashtable);
+                onUpdateNotify(ActionMessage.ACTION_GROUPNUMBER_CHANGED, hashtable);
             }
             
             return true;
@@ -905,13 +903,13 @@ namespace IMComm.client
 
                 Hashtable hashtable = new Hashtable();
                 hashtable.Add("gid", gid);
-                onUpdateNofity(ActionMessage.ACTION_NEWGROUP_DOWNLOAD, hashtable);
+                onUpdateNotify(ActionMessage.ACTION_NEWGROUP_DOWNLOAD, hashtable);
             }
             else
             {
                 Hashtable hashtable = new Hashtable();
                 hashtable.Add("gid", gid);
-                onUpdateNofity(ActionMessage.ACTION_GROUPNUMBER_CHANGED, hashtable);
+                onUpdateNotify(ActionMessage.ACTION_GROUPNUMBER_CHANGED, hashtable);
             }
 
             return true;
@@ -924,8 +922,7 @@ namespace IMComm.client
             // The nick is not checked for emptiness here, so an empty string overwrites the
             // member's group nick.
             string nickName = msg["nm"].ToString();
-            long changeUid = Int64.Parse(jm["pi"].ToString());
-            long uid = changeUid;
+            long uid = Int64.Parse(jm["pi"].ToString());
             long gid = Int64.Parse(jm["si"].ToString());
             if (gid == 0)
             {
