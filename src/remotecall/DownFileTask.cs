@@ -236,7 +236,7 @@ namespace IMComm.remotecall
                             // A cached hit reports success under the stored name, extension
                             // included, and skips the network entirely.
                             handedOver = true;
-                            Downfiletask(Path.GetFileName(owernhead[0]), (Hashtable)tmpHashtable);
+                            Downfiletask(Path.GetFileName(owernhead[0]), tmpHashtable);
                             return;
                         }
                         catch (Exception)
@@ -255,7 +255,7 @@ namespace IMComm.remotecall
                         {
                             Image.FromFile(owernhead[0]).Dispose();
                             handedOver = true;
-                            Downfiletask(Path.GetFileName(owernhead[0]), (Hashtable)tmpHashtable);
+                            Downfiletask(Path.GetFileName(owernhead[0]), tmpHashtable);
                             return;
                         }
                         catch (Exception ex)
@@ -357,7 +357,7 @@ namespace IMComm.remotecall
                 if (File.Exists(Path.Combine(FileHandler.HeaderImagePath, uidfilename)))
                 {
                     handedOver = true;
-                    Downfiletask(uidfilename, (Hashtable)tmpHashtable);//要做文件MD5
+                    Downfiletask(uidfilename, tmpHashtable);//要做文件MD5
                     return;
                 }
                 try
@@ -460,7 +460,7 @@ namespace IMComm.remotecall
                 issfileout.Close();
 
                 handedOver = true;
-                Downfiletask(uidfilename, (Hashtable)tmpHashtable);
+                Downfiletask(uidfilename, tmpHashtable);
             }
             catch (Exception ex)
             {
@@ -639,7 +639,7 @@ namespace IMComm.remotecall
                         String msgid = ht["msgid"].ToString();
                         // Filetype 14 only passes the path on through the event and does not touch
                         // the stored message.
-                        if ((ht["filetype"] != null) && (ht["filetype"].ToString() == 14.ToString()))
+                        if ((ht["filetype"] != null) && (ht["filetype"].ToString() == "14"))
                         {
                             ht.Add("filepath", uidfilename);
                         }
@@ -679,7 +679,7 @@ namespace IMComm.remotecall
                 case 13:
                     {
                         string msgid = ht["msgid"].ToString();
-                        if ((ht["filetype"] != null) && (ht["filetype"].ToString() == 14.ToString()))
+                        if ((ht["filetype"] != null) && (ht["filetype"].ToString() == "14"))
                         {
                             ht.Add("filepath", uidfilename);
                         }
@@ -856,7 +856,6 @@ namespace IMComm.remotecall
                 do
                 {
                     islastdata = false;
-                    string OID2 = LYUUID.randomUUID();
                     if (fileorLIST["fo"] != null)
                     {
                         fileorLIST.Remove("fo");
@@ -893,7 +892,7 @@ namespace IMComm.remotecall
                     Log.Debug("图片上传" + fileorLIST.ToString());
                     fileoperdata = new DataPacketEncoder(MessageType.FILEOPERREQ, false, fileopersend, dellastdata);
                     fileoperdata.encode(MessageDispatcher.imSession.getAesKey(), MessageDispatcher.imSession.getAesIV(), MessageDispatcher.imSession.getAesIV());
-                    // Every chunk reuses the message ID OID1. OID2 is never used.
+                    // Every chunk reuses the message ID OID1.
                     fileoperdata.setMessageID(OID1);
                     fileoperjson = MessageDispatcher.transMessage(fileoperdata);
                     if ((fileoperjson == null) || (fileoperjson.getMessageType() != MessageType.FILEOPERRESP))
