@@ -100,7 +100,7 @@ namespace IMComm.remotecall
             [MethodImpl(MethodImplOptions.Synchronized)]
             remove { upLoadHandler -= value; }
         }
-        private static void onuploadevent(string msg, string url)
+        private static void onUpLoadEvent(string msg, string url)
         {
             if (upLoadHandler != null)
             {
@@ -186,7 +186,7 @@ namespace IMComm.remotecall
             // filenameLst once added there, and the file being written; the catch releases them.
             bool handedOver = false;
             string heldname = null;
-            FileStream issfileout = null;
+            FileStream fileout = null;
             try
             {
                 Hashtable tmpHashtable = (Hashtable)hashtable;
@@ -220,47 +220,47 @@ namespace IMComm.remotecall
                 // "abc.jpg".
                 if (System.IO.Path.GetExtension(uidfilename) == "")
                 {
-                    string[] owernhead = System.IO.Directory.GetFiles(FileHandler.HeaderImagePath, uidfilename + "*.*");
-                    if (owernhead!= null && owernhead.Length > 0)
+                    string[] cachedfiles = System.IO.Directory.GetFiles(FileHandler.HeaderImagePath, uidfilename + "*.*");
+                    if (cachedfiles!= null && cachedfiles.Length > 0)
                     {
                         try
                         {
                             // Opening and closing the file with sharing allowed fails while
                             // another process still holds it. The catch below then deletes it and
                             // the file is downloaded again.
-                            IntPtr vfr = CommFileHelper._lopen(owernhead[0], CommFileHelper.OF_READWRITE | CommFileHelper.OF_SHARE_DENY_NONE);
-                            CommFileHelper.CloseHandle(vfr);
+                            IntPtr handle = CommFileHelper._lopen(cachedfiles[0], CommFileHelper.OF_READWRITE | CommFileHelper.OF_SHARE_DENY_NONE);
+                            CommFileHelper.CloseHandle(handle);
                             // The file is decoded only to check it is a readable image. A file
                             // that fails to decode is deleted and fetched again.
-                            Image.FromFile(owernhead[0]).Dispose();
+                            Image.FromFile(cachedfiles[0]).Dispose();
                             // A cached hit reports success under the stored name, extension
                             // included, and skips the network entirely.
                             handedOver = true;
-                            Downfiletask(Path.GetFileName(owernhead[0]), tmpHashtable);
+                            Downfiletask(Path.GetFileName(cachedfiles[0]), tmpHashtable);
                             return;
                         }
                         catch (Exception)
                         {
-                            File.Delete(owernhead[0]);
+                            File.Delete(cachedfiles[0]);
                         }
 
                     }
                 }
                 else
                 {
-                    string[] owernhead = System.IO.Directory.GetFiles(IMSys.FileHandler.HeaderImagePath, uidfilename);
-                    if (owernhead != null && owernhead.Length > 0)
+                    string[] cachedfiles = System.IO.Directory.GetFiles(IMSys.FileHandler.HeaderImagePath, uidfilename);
+                    if (cachedfiles != null && cachedfiles.Length > 0)
                     {
                         try
                         {
-                            Image.FromFile(owernhead[0]).Dispose();
+                            Image.FromFile(cachedfiles[0]).Dispose();
                             handedOver = true;
-                            Downfiletask(Path.GetFileName(owernhead[0]), tmpHashtable);
+                            Downfiletask(Path.GetFileName(cachedfiles[0]), tmpHashtable);
                             return;
                         }
                         catch (Exception ex)
                         {
-                            File.Delete(owernhead[0]);
+                            File.Delete(cachedfiles[0]);
                             Log.Error("文件异常",ex);
                         }
                     }
@@ -333,7 +333,7 @@ namespace IMComm.remotecall
                 string fileTypestr = fileoperct1["ft"].ToString();
                 // "fs" is the total size in bytes. It ends the chunk loop and caps the first
                 // request size.
-                int filesizet = Convert.ToInt32(fileoperct1["fs"].ToString());
+                int totalsize = Convert.ToInt32(fileoperct1["fs"].ToString());
                 long fileMD5long;
                 if (fileoperct1["fd"] != null)
                     fileMD5long = long.Parse(fileoperct1["fd"].ToString());
@@ -369,11 +369,11 @@ namespace IMComm.remotecall
                 }
                 // CreateNew throws if the file appeared in the meantime. That exception goes to
                 // the outer catch like any other failure.
-                issfileout = new FileStream(Path.Combine(IMSys.FileHandler.HeaderImagePath, uidfilename), FileMode.CreateNew);
+                fileout = new FileStream(Path.Combine(IMSys.FileHandler.HeaderImagePath, uidfilename), FileMode.CreateNew);
                 /*文件的下载任务*/
                 //获取包的大小
-                int filedowS = 0;
-                int tmp = 0;
+                int chunkcount = 0;
+                int receivedsize = 0;
                 JObject fileopertmp = new JObject();
                 fileopertmp.Add("cd", 1912);
                 string uuidtmp = LYUUID.randomUUID();
@@ -383,8 +383,8 @@ namespace IMComm.remotecall
                 fileopertmpct.Add("fo", 0);
                 // The first chunk asks for at most fileSize bytes (102400). A smaller file is
                 // asked for whole. Example: a 5000-byte file gets ss=5000 and fo=0.
-                if (fileSize > filesizet)
-                    fileopertmpct.Add("ss", filesizet);//分包请求大小
+                if (fileSize > totalsize)
+                    fileopertmpct.Add("ss", totalsize);//分包请求大小
                 else
                     fileopertmpct.Add("ss", fileSize);
                 fileopertmp.Add("ct", fileopertmpct);
@@ -406,15 +406,15 @@ namespace IMComm.remotecall
 
                     // The next request size is prepared before this reply is checked, for the chunk
                     // after this one. When that chunk would pass the end, it asks for only the
-                    // remaining bytes: filesizet minus the bytes received with this reply.
+                    // remaining bytes: totalsize minus the bytes received with this reply.
                     fileopertmpct.Remove("ss");
 
                     // Example, with FileHandler.filesize at 102400 and a 250000-byte file: after
                     // one chunk, 2×102400 ≤ 250000, so the next ss is 102400. After two chunks,
                     // 3×102400 > 250000, so ss becomes 250000 − 204800 = 45200.
-                    if (IMSys.FileHandler.filesize * (filedowS + 2) > filesizet)//回馈包小于请求包
+                    if (IMSys.FileHandler.filesize * (chunkcount + 2) > totalsize)//回馈包小于请求包
                     {
-                        fileopertmpct.Add("ss", filesizet - IMSys.FileHandler.filesize * (filedowS + 1));
+                        fileopertmpct.Add("ss", totalsize - IMSys.FileHandler.filesize * (chunkcount + 1));
                     }
                     else//回馈包大于请求包
                     {
@@ -428,21 +428,21 @@ namespace IMComm.remotecall
                     // Only an ak of 0 writes data and moves forward. Any other ak fails the download.
                     if (fileoperdecoderak == 0)//获取到流的status
                     {
-                        var deldata = fileopertmpjson.getAttachment();
-                        issfileout.Write(deldata, 0, deldata.Length);
+                        var chunkdata = fileopertmpjson.getAttachment();
+                        fileout.Write(chunkdata, 0, chunkdata.Length);
                         fileDownsize = Convert.ToInt32(fileoperdecoderoperct["ss"].ToString());
                         fileopertmpct.Remove("fo");
-                        filedowS++;
+                        chunkcount++;
                         // The next offset is this reply's chunk size times the number of chunks
                         // received. That offset is correct only while every chunk before the last
                         // is the same size.
-                        fileopertmpct.Add("fo", fileDownsize * filedowS);
-                        tmp = tmp + Convert.ToInt32(fileoperdecoderoperct["ss"].ToString());
+                        fileopertmpct.Add("fo", fileDownsize * chunkcount);
+                        receivedsize = receivedsize + Convert.ToInt32(fileoperdecoderoperct["ss"].ToString());
 
                         // The loop ends once the byte total reaches the announced size. The total
                         // is counted from the sizes the server reports, not from the attachment
                         // lengths.
-                        if (filesizet <= tmp)
+                        if (totalsize <= receivedsize)
                         {
                             break;
                         }
@@ -456,8 +456,8 @@ namespace IMComm.remotecall
 
                 // On success the stream is closed here; an exception above leaves a partial file
                 // on disk, closed by the catch.
-                issfileout.Flush();
-                issfileout.Close();
+                fileout.Flush();
+                fileout.Close();
 
                 handedOver = true;
                 Downfiletask(uidfilename, tmpHashtable);
@@ -465,9 +465,9 @@ namespace IMComm.remotecall
             catch (Exception ex)
             {
                 Log.Error("下载头像失败", ex);
-                if (issfileout != null)
+                if (fileout != null)
                 {
-                    issfileout.Close();
+                    fileout.Close();
                 }
                 if (!handedOver)
                 {
@@ -498,10 +498,10 @@ namespace IMComm.remotecall
                 // stored name, which may have an extension added.
                 string fileuri = ht["fu"].ToString();
                 string[] tmps = fileuri.Split('/');
-                string uidfilename1 = tmps[tmps.Length - 1];
+                string urifilename = tmps[tmps.Length - 1];
                 lock (DownFileTask.downObj)
                 {
-                    filenameLst.Remove(uidfilename1);
+                    filenameLst.Remove(urifilename);
                 }
             }
             catch (Exception)
@@ -575,14 +575,14 @@ namespace IMComm.remotecall
                 case 8:
                     {
                         string acc = ht["acc"].ToString();
-                        Groups updateUser = IMTalkDBDAO.BizDb.DaoGroups.getGroupId(Convert.ToInt32(acc));
-                        if (updateUser != null)
+                        Groups updateGroup = IMTalkDBDAO.BizDb.DaoGroups.getGroupId(Convert.ToInt32(acc));
+                        if (updateGroup != null)
                         {
-                            updateUser.AVATARD = uidfilename;
+                            updateGroup.AVATARD = uidfilename;
                             try
                             {
                                 IMTalkDBDAO.BizDb.BeginTransaction();
-                                IMTalkDBDAO.BizDb.DaoGroups.updateForUUid(updateUser);
+                                IMTalkDBDAO.BizDb.DaoGroups.updateForUUid(updateGroup);
                                 IMTalkDBDAO.BizDb.CommitTransaction();
                             }
                             catch (Exception)
@@ -594,7 +594,7 @@ namespace IMComm.remotecall
                                 IMTalkDBDAO.BizDb.ReleaseTransaction();
                             }
                             Hashtable d = new Hashtable();
-                            d.Add("user", updateUser);
+                            d.Add("user", updateGroup);
                             onDownEvent(8, d);
                         }
                         break;
@@ -783,8 +783,8 @@ namespace IMComm.remotecall
             try
             {
                 Hashtable hashtable = (Hashtable)obj;
-                String usertype = hashtable["filetype"].ToString();
-                String filepatref = hashtable["filepath"].ToString();
+                String filetype = hashtable["filetype"].ToString();
+                String filepath = hashtable["filepath"].ToString();
                 String userid = hashtable["userid"].ToString();
                 string uuid = LYUUID.randomUUID();
                 JObject fileoper = new JObject();
@@ -792,24 +792,24 @@ namespace IMComm.remotecall
                 fileoper.Add("oi", uuid);
                 //包后发包体
                 JObject fileopera = new JObject();
-                FileInfo pro_fileinfo = new FileInfo(filepatref);
-                FileStream pro_filestatus = pro_fileinfo.OpenRead();
-                var filesize = pro_filestatus.Length;
+                FileInfo fileinfo = new FileInfo(filepath);
+                FileStream filein = fileinfo.OpenRead();
+                var filesize = filein.Length;
                 // The whole file is read into memory so it can be hashed and sliced. The size is
                 // cast to int, so files of 2 GB or more cannot be handled.
                 byte[] data = new byte[filesize];
-                pro_filestatus.Read(data, 0, (int)filesize);
-                pro_filestatus.Close();
-                fileopera.Add("fn", Path.GetFileNameWithoutExtension(filepatref));
+                filein.Read(data, 0, (int)filesize);
+                filein.Close();
+                fileopera.Add("fn", Path.GetFileNameWithoutExtension(filepath));
 
                 // An empty string in "filetype" leaves out the "av" flag. A null "filetype"
                 // already threw when ToString was called above.
-                if (!string.IsNullOrEmpty(usertype))
+                if (!string.IsNullOrEmpty(filetype))
                 {
                     fileopera.Add("av", 1);
                 }
                 // Substring(1) strips the dot. A path without an extension makes it throw.
-                fileopera.Add("ft", Path.GetExtension(filepatref).Substring(1));
+                fileopera.Add("ft", Path.GetExtension(filepath).Substring(1));
                 fileopera.Add("fs", filesize);
                 fileopera.Add("m5", SysHandler.getMD5Fileinfo(data));
                 fileoper.Add("ct", fileopera);
@@ -839,58 +839,58 @@ namespace IMComm.remotecall
                 if (hashtable["pictype"] != null)
                 {
                     // With "pictype" set, the URI is announced before any data is sent.
-                    DownFileTask.onUpLoadAbEvent(filepatref, fileuri);
+                    DownFileTask.onUpLoadAbEvent(filepath, fileuri);
                 }
                 JObject fileopersend = new JObject();
                 string OID1 = LYUUID.randomUUID();
                 fileopersend.Add("oi", OID1);
                 fileopersend.Add("cd", 1902);
-                JObject fileorLIST = new JObject();
-                fileorLIST.Add("fu", fileuri);//最好存储fo1、ss1
+                JObject fileopersendct = new JObject();
+                fileopersendct.Add("fu", fileuri);//最好存储fo1、ss1
                 //fo 第几个包
                 //ss 每个包有多大
                 double count = Math.Ceiling(filesize * 1d / FileHandler.filesize);
                 int i = 0;
                 bool islastdata;
-                byte[] dellastdata;
+                byte[] chunkdata;
                 do
                 {
                     islastdata = false;
-                    if (fileorLIST["fo"] != null)
+                    if (fileopersendct["fo"] != null)
                     {
-                        fileorLIST.Remove("fo");
+                        fileopersendct.Remove("fo");
                     }
-                    fileorLIST.Add("fo", i * FileHandler.filesize);
+                    fileopersendct.Add("fo", i * FileHandler.filesize);
                     // A chunk is the last one when it would reach past the end. Example, with a
                     // chunk size of 102400 and a 150000-byte file: chunk 0 is fo=0, ss=102400, and
                     // chunk 1 is fo=102400, ss=47600, ed=1. A file whose size is an exact multiple
                     // of the chunk size ends with an empty chunk that carries ed=1.
                     long size1 = (i + 1) * FileHandler.filesize;
-                    if (fileorLIST["ss"] != null)
+                    if (fileopersendct["ss"] != null)
                     {
-                        fileorLIST.Remove("ss");
+                        fileopersendct.Remove("ss");
                     }
                     if (filesize < size1)//剩余的数据
                     {
-                        fileorLIST.Add("ss", Convert.ToInt32(filesize - i * FileHandler.filesize));
-                        fileorLIST.Add("ed", 1);//最后一次
+                        fileopersendct.Add("ss", Convert.ToInt32(filesize - i * FileHandler.filesize));
+                        fileopersendct.Add("ed", 1);//最后一次
                         islastdata = true;
                     }
                     else
                     {
-                        fileorLIST.Add("ss", FileHandler.filesize);
+                        fileopersendct.Add("ss", FileHandler.filesize);
                     }
-                    dellastdata = new byte[Convert.ToInt32(fileorLIST["ss"].ToString())];
-                    Array.Copy(data, Convert.ToInt32(fileorLIST["fo"].ToString()), dellastdata, 0, dellastdata.Length);
+                    chunkdata = new byte[Convert.ToInt32(fileopersendct["ss"].ToString())];
+                    Array.Copy(data, Convert.ToInt32(fileopersendct["fo"].ToString()), chunkdata, 0, chunkdata.Length);
                     i++;
-                    // "ct" is attached only once. Later passes change fileorLIST in place, and
+                    // "ct" is attached only once. Later passes change fileopersendct in place, and
                     // that same object is serialized on each send.
                     if (fileopersend["ct"] == null)
                     {
-                        fileopersend.Add("ct", fileorLIST);
+                        fileopersend.Add("ct", fileopersendct);
                     }
-                    Log.Debug("图片上传" + fileorLIST.ToString());
-                    fileoperdata = new DataPacketEncoder(MessageType.FILEOPERREQ, false, fileopersend, dellastdata);
+                    Log.Debug("图片上传" + fileopersendct.ToString());
+                    fileoperdata = new DataPacketEncoder(MessageType.FILEOPERREQ, false, fileopersend, chunkdata);
                     fileoperdata.encode(MessageDispatcher.imSession.getAesKey(), MessageDispatcher.imSession.getAesIV(), MessageDispatcher.imSession.getAesIV());
                     // Every chunk reuses the message ID OID1.
                     fileoperdata.setMessageID(OID1);
@@ -904,12 +904,12 @@ namespace IMComm.remotecall
                         throw new System.IO.IOException("必须加密，不加密关闭！");
                     }
                 } while (!islastdata);
-                onuploadevent("", fileuri);
+                onUpLoadEvent("", fileuri);
 
             }
             catch (Exception ex)
             {
-                onuploadevent(ex.Message, "");
+                onUpLoadEvent(ex.Message, "");
                 Log.Error("上传文件异常", ex);
             }
             finally
@@ -933,14 +933,14 @@ namespace IMComm.remotecall
         {
             try
             {
-                JObject publishDecoder = new JObject();
+                JObject publishreq = new JObject();
                 string uuid = LYUUID.randomUUID();
-                publishDecoder.Add("oi", uuid);
-                publishDecoder.Add("cd", 301);
-                JObject publishDecoderct = new JObject();
-                publishDecoderct.Add("avu", url);
-                publishDecoder.Add("ct", publishDecoderct);
-                DataPacketEncoder publishData = new DataPacketEncoder(MessageType.PUBLISH, false, publishDecoder, null);
+                publishreq.Add("oi", uuid);
+                publishreq.Add("cd", 301);
+                JObject publishreqct = new JObject();
+                publishreqct.Add("avu", url);
+                publishreq.Add("ct", publishreqct);
+                DataPacketEncoder publishData = new DataPacketEncoder(MessageType.PUBLISH, false, publishreq, null);
                 publishData.encode(MessageDispatcher.imSession.getAesKey(), MessageDispatcher.imSession.getAesIV(), MessageDispatcher.imSession.getAesIV());
                 publishData.setMessageID(uuid);
                 DataPacketDecoder publishjson = MessageDispatcher.transMessage(publishData);
